@@ -11,6 +11,7 @@ namespace ControlPanelPlus
         public static ConfigEntry<bool> ExpandDefaultSingle;
         public static ConfigEntry<bool> EnableStarmapButton;
         public static ConfigEntry<bool> AllowRemoteItemTransfer;
+        public static ConfigEntry<bool> SlotDragEnabled;
         public static ConfigEntry<bool> EnableSlots;
         public static ConfigEntry<bool> ForcePaste;
         public static ConfigEntry<bool> DestroyReplacedItems;
@@ -64,6 +65,7 @@ namespace ControlPanelPlus
             ExpandDefaultSingle = config.Bind("Expand", "ExpandDefaultSingle", true, "单星球结果（筛选为某星球，或某星系只有 1 个星球有物流设施）时，该星球条目默认展开。 / Expand the planet row by default when the result is a single planet.");
             EnableStarmapButton = config.Bind("Locate", "EnableStarmapButton", true, Ordered("在每个星球条目的导航按钮左侧显示“星图定位”按钮（左键：保留面板；右键：关闭面板；Shift+右键：关闭面板并点亮导航线）。 / Show the locate button left of the navigation button (left click keeps the panel, right click closes it, Shift+right click also points the navigation line).", 30));
             AllowRemoteItemTransfer = config.Bind("Station", "AllowRemoteItemTransfer", false, "允许在总控面板上从非本地星球取放物品（右键拿取 / 手持物品左键放入 / 清空按钮取回）。若安装了 CheatEnabler，则由其 Architect 模式决定，本项不生效。 / Allow taking/placing items on stations of non-local planets (right click takes, left click places, the clear button retrieves). Inactive when CheatEnabler is installed (its Architect mode wins).");
+            SlotDragEnabled = config.Bind("Station", "SlotDragEnabled", true, "拖动槽位图标到同一物流塔的另一槽位即可交换两个槽位（物流塔窗口与总控面板均可）。若安装了槽位交换插件，本项不生效。 / Drag a slot icon onto another slot of the same station to swap the two slots (station window and control panel). Inactive when the station slot swap plugin is installed.");
             CopyKey = config.Bind("StationCopy", "CopyKey", KeyCode.Comma, Ordered("复制物流塔设置的按键（默认 < ，即逗号键）。仅当总控面板选中物流塔时生效。 / Key that copies the selected station settings (default <, comma). Only works while a station is selected in the control panel.", 240));
             PasteKey = config.Bind("StationCopy", "PasteKey", KeyCode.Period, Ordered("粘贴物流塔设置的按键（默认 > ，即句号键）。按住 Shift 时批量粘贴到当前星球槽位设置相同的塔。 / Key that pastes onto the selected station(s) (default >, period). Hold Shift to batch paste onto every station on the current planet with the same slot layout.", 230));
             EnableSlots = config.Bind("StationCopy", "EnableSlots", true, Ordered("复制/粘贴第一块：槽位设置（物品种类、数量上限、本地/远程供需、运输机/运输船自动填充）。 / Block 1: slot settings (item type, max count, local/remote supply-demand, auto-replenish flags).", 220));

@@ -33,7 +33,7 @@ namespace ControlPanelPlus
             if (Harmony != null)
             {
                 // Removes only this plugin's patches, identified by the Harmony id.
-                Harmony.UnpatchSelf();
+                Harmony.UnpatchAll(Harmony.Id);
                 Harmony = null;
             }
         }

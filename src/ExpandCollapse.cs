@@ -58,7 +58,7 @@ namespace ControlPanelPlus
             if (results == null) return rows;
             for (int i = 0; i < results.Count; i++)
             {
-                if (results[i].entryType == EControlPanelEntryType.AstroTile)
+                if (results[i].entryType == EControlPanelEntryType.Planet)
                 {
                     rows.Add(new PlanetRow { astroId = results[i].astroId, index = i });
                 }

@@ -56,14 +56,17 @@ namespace ControlPanelPlus
             var pasteKey = Cfg.PasteKey.Value;
 
             var station = window.currentInspector as UIControlPanelStationInspector;
-            // An id of 0 or less means the inspector holds no live station.
-            bool hasStation = station != null && station.station != null && station.station.id > 0;
+            // An id of 0 or less means the inspector holds no live station; a dispenser inspector
+            // counts too, since copy and paste take dispensers as well.
+            bool hasStation = station != null && station.station != null && station.station.id > 0
+                || window.currentInspector is UIControlPanelDispenserInspector;
 
             // 两者键位相同时只作粘贴
             if (copyKey != KeyCode.None && copyKey != pasteKey && Input.GetKeyDown(copyKey))
             {
-                if (hasStation) StationCopyPaste.CopyFromSelection(window);
-                else CppLog.Debug("copy key pressed without a station inspector selection");
+                if (!hasStation) CppLog.Debug("copy key pressed without a station inspector selection");
+                // Without a selection the copy itself tips the player to select a station first.
+                StationCopyPaste.CopyFromSelection(window);
             }
             if (pasteKey != KeyCode.None && Input.GetKeyDown(pasteKey))
             {

@@ -35,14 +35,14 @@ namespace ControlPanelPlus
                 var t = results[i];
                 // Planet header rows are handled in the second pass, from the result of their
                 // child rows.
-                if (t.entryType == EControlPanelEntryType.AstroTile) continue;
+                if (t.entryType == EControlPanelEntryType.Planet) continue;
                 bool keep = true;
                 switch (t.entryType)
                 {
-                    case EControlPanelEntryType.Station:
-                    case EControlPanelEntryType.Monitor:
-                    case EControlPanelEntryType.Spraycoater:
-                    case EControlPanelEntryType.PlaneFilter:
+                    case EControlPanelEntryType.InterstellarStation:
+                    case EControlPanelEntryType.OrbitCollector:
+                    case EControlPanelEntryType.LocalStation:
+                    case EControlPanelEntryType.VeinCollector:
                         inspected++;
                         // Only storage slot item ids are checked; a slot set to an item counts
                         // even if it holds none.
@@ -62,11 +62,11 @@ namespace ControlPanelPlus
             // 星球组：行头之后连续的子行全被剔除 → 连同头行剔除
             for (int i = 0; i < results.Count; i++)
             {
-                if (results[i].entryType != EControlPanelEntryType.AstroTile) continue;
+                if (results[i].entryType != EControlPanelEntryType.Planet) continue;
                 bool any = false;
                 // A header's group ends at the next header or at the end of the list; a header
                 // with no rows after it is also removed.
-                for (int j = i + 1; j < results.Count && results[j].entryType != EControlPanelEntryType.AstroTile; j++)
+                for (int j = i + 1; j < results.Count && results[j].entryType != EControlPanelEntryType.Planet; j++)
                 {
                     if (!remove.Contains(j)) { any = true; break; }
                 }

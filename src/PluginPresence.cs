@@ -10,15 +10,18 @@ namespace ControlPanelPlus
     {
         public const string CheatEnablerGuid = "org.soardev.cheatenabler";
         public const string UiTweaksGuid = "starfi5h.plugin.UITweaks";
+        public const string StationSlotSwapGuid = "StationSlotSwap";
 
         private static bool? _cheatEnabler;
         private static bool? _uiTweaks;
+        private static bool? _stationSlotSwap;
 
         /// <summary>
         /// Overrides bypass detection entirely and are never cached.
         /// </summary>
         public static bool? CheatEnablerPresenceOverride;
         public static bool? UiTweaksPresenceOverride;
+        public static bool? StationSlotSwapPresenceOverride;
 
         public static bool CheatEnablerInstalled
         {
@@ -49,6 +52,22 @@ namespace ControlPanelPlus
                     _uiTweaks = Has(UiTweaksGuid);
                 }
                 return _uiTweaks.Value;
+            }
+        }
+
+        public static bool StationSlotSwapInstalled
+        {
+            get
+            {
+                if (StationSlotSwapPresenceOverride.HasValue)
+                {
+                    return StationSlotSwapPresenceOverride.Value;
+                }
+                if (!_stationSlotSwap.HasValue)
+                {
+                    _stationSlotSwap = Has(StationSlotSwapGuid);
+                }
+                return _stationSlotSwap.Value;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -934,5 +935,80 @@ namespace ControlPanelPlus
             return ((object)station != null && station.id == stationId) ? station : null;
         }
 
+    }
+
+    [HarmonyPatch(typeof(UIControlPanelObjectEntry), "OnSelectButtonClick")]
+    internal static class MultiSelectClickPatch
+    {
+        [HarmonyPrefix]
+        public static bool Prefix(UIControlPanelObjectEntry __instance)
+        {
+            // Returning true lets the game's click handler run, and returning false suppresses it.
+            if (!Cfg.Enabled.Value) return true;
+            if (!StationCopyPaste.IsPasteableType(__instance.target.entryType)) return true;
+
+            try
+            {
+                if (VFInput.control)
+                {
+                    // A successful Ctrl toggle suppresses the normal selection change. A failed
+                    // one falls back to a plain click.
+                    return !StationCopyPaste.ToggleMultiSelect(__instance);
+                }
+                if (VFInput.shift)
+                {
+                    // The normal click only runs when the range select picked nothing.
+                    if (StationCopyPaste.SelectRangeTo(__instance)) return false;
+                    return true;
+                }
+                // A plain click drops the multi-selection before the game selects the single
+                // entry.
+                StationCopyPaste.ClearMultiSelect();
+                return true;
+            }
+            catch (Exception e)
+            {
+                CppLog.Error("multi-select click failed: " + e);
+                // On error the original click still runs, so the panel stays usable.
+                return true;
+            }
+        }
+    }
+
+    [HarmonyPatch(typeof(UIControlPanelStationEntry), "_OnUpdate")]
+    internal static class StationEntryHighlightPatch
+    {
+        [HarmonyPostfix]
+        public static void Postfix(UIControlPanelStationEntry __instance)
+        {
+            // Skips the per-frame work when nothing is multi-selected.
+            if (!Cfg.Enabled.Value || StationCopyPaste.MultiCount == 0) return;
+            try
+            {
+                StationCopyPaste.ApplyHighlight(__instance);
+            }
+            catch (Exception e)
+            {
+                CppLog.Error("station highlight failed: " + e);
+            }
+        }
+    }
+
+    [HarmonyPatch(typeof(UIControlPanelAdvancedMinerEntry), "_OnUpdate")]
+    internal static class MinerEntryHighlightPatch
+    {
+        [HarmonyPostfix]
+        public static void Postfix(UIControlPanelAdvancedMinerEntry __instance)
+        {
+            if (!Cfg.Enabled.Value || StationCopyPaste.MultiCount == 0) return;
+            try
+            {
+                StationCopyPaste.ApplyHighlight(__instance);
+            }
+            catch (Exception e)
+            {
+                CppLog.Error("miner highlight failed: " + e);
+            }
+        }
     }
 }
