@@ -112,7 +112,10 @@ public sealed class Host : IDisposable
     public List<UIControlPanelObjectEntry> Entries
         => (List<UIControlPanelObjectEntry>)AccessTools.Field(typeof(UIControlPanelWindow), "resultEntries").GetValue(Window);
 
+    public List<int> Positions => (List<int>)AccessTools.Field(typeof(UIControlPanelWindow), "resultPositions").GetValue(Window);
+
     public int Index(StationComponent st) => Results.FindIndex(t => t.objId == st.entityId && t.astroId == st.planetId);
+    public int Index(DispenserComponent d) => Results.FindIndex(t => t.objId == d.entityId && t.entryType == EControlPanelEntryType.Dispenser);
     public int Index(PlanetData planet) => Results.FindIndex(t => t.astroId == planet.astroId && t.entryType == EControlPanelEntryType.Planet);
     public T Entry<T>(StationComponent st) where T : UIControlPanelObjectEntry => (T)Entries[Index(st)];
     public UIControlPanelPlanetEntry Entry(PlanetData planet) => (UIControlPanelPlanetEntry)Entries[Index(planet)];
