@@ -128,11 +128,14 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>Clicks the select button of a station's row (its planet expanded first).</summary>
-    public void Select(StationComponent st, params KeyCode[] held)
+    public void Select(StationComponent st, params KeyCode[] held) => SelectRow(Index(st), held);
+    public void Select(DispenserComponent d, params KeyCode[] held) => SelectRow(Index(d), held);
+
+    private void SelectRow(int index, KeyCode[] held)
     {
-        int planet = Index(Data.galaxy.PlanetById(st.planetId));
-        if (!Window.IsPlanetExpanded(st.planetId)) Window.SetPlanetEntryExpand(planet, true);
-        Click(Entry<UIControlPanelObjectEntry>(st).selectButton, PointerEventData.InputButton.Left, held);
+        int astroId = Results[index].astroId;
+        if (!Window.IsPlanetExpanded(astroId)) Window.SetPlanetEntryExpand(Index(Data.galaxy.PlanetById(astroId)), true);
+        Click(Entries[index].selectButton, PointerEventData.InputButton.Left, held);
     }
 
     public void SetFilter(Func<ControlPanelFilter, ControlPanelFilter> change)
