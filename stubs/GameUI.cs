@@ -259,7 +259,7 @@ public struct ControlPanelFilter
 public class UIControlPanelWindow : ManualBehaviour
 {
     public const int AllTypes = 0x7E;
-    public ControlPanelFilter filter;
+    public ControlPanelFilter filter = new ControlPanelFilter { typeFilter = AllTypes, astroFilter = -1 };
     public UIControlPanelFilterPanel filterPanel;
     public UIControlPanelStationInspector stationInspector;
     public UIControlPanelDispenserInspector dispenserInspector;
@@ -290,7 +290,7 @@ public class UIControlPanelWindow : ManualBehaviour
 
     public override void _OnInit()
     {
-        filter = new ControlPanelFilter { typeFilter = AllTypes, astroFilter = -1 };
+        selection = ControlPanelTarget.none;
         astroExpands.Clear();
     }
 
