@@ -173,6 +173,7 @@ public class CopyPasteTests
         Assert.True(host.Entry<UIControlPanelObjectEntry>(host.Mall).selectButton.highlighted);
         host.Press(KeyCode.Period);
         Assert.StartsWith("Pasted to 2 station(s)", host.LastTip);
+        Assert.Equal(1, host.Data.galacticTransport.refreshCount);
         Assert.Equal(Host.IronIngot, host.Hub.storage[1].itemId);
         Assert.Equal(ELogisticStorage.Supply, host.Mall.storage[0].remoteLogic);
     }

@@ -1,5 +1,6 @@
 // Issue "Build, start and CI": load, unload, language.
 using System.IO;
+using System.Linq;
 using ControlPanelPlus;
 using UnityEngine;
 using Xunit;
@@ -16,6 +17,7 @@ public class PluginTests
                      "ListDown = PageDown", "## 本 MOD 总开关" })
             Assert.Contains(line, cfg);
         Assert.Contains(host.PluginObject.GetComponents<MonoBehaviour>(), b => b.GetType().Name == "HotkeyDriver");
+        Assert.Equal(24, HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains("com.dsp.controlpanelplus")));
         Assert.Contains("ControlPanelPlus 1.0.0 loaded.", host.Output);
         host.Open();
         Assert.NotNull(host.Window.transform.Find("cpt-expand-toggle"));
@@ -41,6 +43,7 @@ public class PluginTests
     {
         using Host host = new Host();
         host.Unload();
+        Assert.All(HarmonyLib.Harmony.GetAllPatchedMethods(), m => Assert.Empty(HarmonyLib.Harmony.GetPatchInfo(m).Owners));
         host.Open();
         Assert.Null(host.Window.transform.Find("cpt-expand-toggle"));
         Assert.Equal("Zeta", host.Window.filterPanel.astroFilterBox.GetEntry(2).text);
