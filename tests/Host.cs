@@ -27,13 +27,14 @@ public sealed class Host : IDisposable
     public GameObject PluginObject;
     private readonly StringWriter _console = new StringWriter();
     private readonly TextWriter _stdout = Console.Out;
+    private readonly string _folder = Directory.CreateTempSubdirectory("cpp-").FullName;
 
     public Host(bool load = true, Action<Host> beforeLoad = null)
     {
         Engine.Reset();
         Chainloader.PluginInfos.Clear();
         StationCopyPaste.ClearClipboard();
-        Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("cpp-").FullName);
+        Directory.SetCurrentDirectory(_folder);
         Console.SetOut(_console);
         foreach ((int id, string name) in new[] { (IronOre, "Iron ore"), (CopperOre, "Copper ore"), (IronIngot, "Iron ingot"), (Magnet, "Magnet") })
             LDB.items.Add(id, new ItemProto { ID = id, name = name, iconSprite = new Sprite(name) });
@@ -151,6 +152,8 @@ public sealed class Host : IDisposable
     {
         if (PluginObject != null) Unload();
         Console.SetOut(_stdout);
+        Directory.SetCurrentDirectory(Path.GetTempPath());
+        Directory.Delete(_folder, true);
         Engine.Reset();
         Lang.LanguageOverride = null;
         Localization.isZHCN = false;
