@@ -121,6 +121,15 @@ public class StorageRowTests
         Assert.Equal(ELogisticStorage.Supply, host.Hub.storage[0].localLogic);
     }
 
+    private static UIStationWindow StationWindow(Host host, StationComponent st)
+    {
+        UIStationWindow window = host.Ui.uiGame.stationWindow;
+        window.factory = host.Home.factory;
+        window.stationId = st.id;
+        window._Open();
+        return window;
+    }
+
     private static void Drag(Component from, Component to) => EventSystem.current.Drag(from.gameObject, to.gameObject);
 
     [Fact]
@@ -141,10 +150,7 @@ public class StorageRowTests
         Assert.Equal((2, 3), (hub.slots[0].storageIdx, hub.slots[1].storageIdx));
         Assert.Equal((1, 1, 0), (hub.workDroneOrders[0].thisIndex, host.Mall.workDroneOrders[0].otherIndex, host.FarHub.workShipOrders[0].otherIndex));
         Assert.Contains("[Audio] ui-click-0", host.Output);
-        UIStationWindow window = host.Ui.uiGame.stationWindow;
-        window.factory = host.Home.factory;
-        window.stationId = hub.id;
-        window._Open();
+        UIStationWindow window = StationWindow(host, hub);
         Drag(window.storageUIs[1].itemButton, window.storageUIs[0].itemButton);
         Assert.Equal(Host.IronOre, hub.storage[0].itemId);
     }
@@ -169,17 +175,13 @@ public class StorageRowTests
         Cfg.SlotDragEnabled.Value = true;
         Unchanged(() => PluginPresence.StationSlotSwapPresenceOverride = true);
         PluginPresence.StationSlotSwapPresenceOverride = false;
-        UIStationWindow window = host.Ui.uiGame.stationWindow;
-        window.factory = host.Home.factory;
-        window.stationId = host.Hub.id;
-        window._Open();
+        UIStationWindow window = StationWindow(host, host.Hub);
         Row(host, host.Mall, 0);
         Drag(rows[0].itemButton, window.storageUIs[1].itemButton);
         Assert.Equal((Host.IronOre, Host.CopperOre), (host.Mall.storage[0].itemId, host.Hub.storage[1].itemId));
         StationComponent orbit = host.Home.factory.AddStation(Host.PlsModel, 2, collector: true);
         host.Home.factory.transport.SetStationStorage(orbit.id, 0, Host.Magnet, 100, ELogisticStorage.Supply, ELogisticStorage.Supply, null);
-        window.stationId = orbit.id;
-        window._Open();
+        StationWindow(host, orbit);
         Drag(window.storageUIs[0].itemButton, window.storageUIs[1].itemButton);
         Assert.Equal(Host.Magnet, orbit.storage[0].itemId);
     }
