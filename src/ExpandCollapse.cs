@@ -130,15 +130,13 @@ namespace ControlPanelPlus
             string reason;
             if (planets.Count == 1)
             {
-                // Returning here skips UpdateToggleLabel; the label stays as it was when this
-                // default is off.
-                if (!Cfg.ExpandDefaultSingle.Value) return;
+                if (!Cfg.ExpandDefaultSingle.Value) { UpdateToggleLabel(w); return; }
                 wantExpand = true;
                 reason = "单星球默认展开";
             }
             else
             {
-                if (!Cfg.CollapseAllDefaultMulti.Value) return;
+                if (!Cfg.CollapseAllDefaultMulti.Value) { UpdateToggleLabel(w); return; }
                 wantExpand = false;
                 reason = "多星球默认折叠";
             }
