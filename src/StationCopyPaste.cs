@@ -43,7 +43,7 @@ namespace ControlPanelPlus
             StationComponent st = ResolveStation(target.astroId, target.objId);
             // Only stations can be toggled through this overload; a dispenser returns false. The
             // method returns true on both add and remove.
-            if ((object)st == null || (int)st.id <= 0) return false;
+            if (st == null || st.id <= 0) return false;
             long key = Key(target.astroId, target.objId);
             if (Multi.Remove(key))
             {
@@ -146,14 +146,14 @@ namespace ControlPanelPlus
         /// <summary>原版条目按钮的替代：加减多选，并提示"已加入 X 座塔"。</summary>
         public static bool ToggleMultiSelect(UIControlPanelObjectEntry entry)
         {
-            if ((UnityEngine.Object)entry == (UnityEngine.Object)null || !entry.inUse) return false;
+            if (entry == null || !entry.inUse) return false;
             if (!IsPasteableType(entry.target.entryType)) return false;
             ControlPanelTarget target = entry.target;
             if (target.astroId == 0 || target.objId == 0) return false;
             if (!HasComponent(target)) return false;
             long key = Key(target.astroId, target.objId);
             UIControlPanelWindow w = NativeUi.CurrentWindow();
-            if ((UnityEngine.Object)w != (UnityEngine.Object)null && !w.selection.isNull)
+            if (w != null && !w.selection.isNull)
             {
                 ControlPanelTarget sel = w.selection;
                 long selKey = Key(sel.astroId, sel.objId);
@@ -186,9 +186,9 @@ namespace ControlPanelPlus
         /// 返回 false 表示没有处理（如没有已选中行）。</summary>
         public static bool SelectRangeTo(UIControlPanelObjectEntry entry)
         {
-            if ((UnityEngine.Object)entry == (UnityEngine.Object)null || !entry.inUse) return false;
+            if (entry == null || !entry.inUse) return false;
             UIControlPanelWindow w = NativeUi.CurrentWindow();
-            if ((UnityEngine.Object)w == (UnityEngine.Object)null) return false;
+            if (w == null) return false;
             List<ControlPanelTarget> results = WindowAccess.Results(w);
             if (results == null) return false;
             int begin = IndexOf(results, entry.target);
@@ -202,7 +202,7 @@ namespace ControlPanelPlus
             for (int i = lo; i <= hi; i++)
             {
                 ControlPanelTarget t = results[i];
-                if (IsStationType(t.entryType) && (object)ResolveStation(t.astroId, t.objId) != null)
+                if (IsStationType(t.entryType) && ResolveStation(t.astroId, t.objId) != null)
                 {
                     Multi.Add(Key(t.astroId, t.objId));
                 }
@@ -238,8 +238,8 @@ namespace ControlPanelPlus
 
         private static bool HasComponent(ControlPanelTarget target)
         {
-            return (object)ResolveStation(target.astroId, target.objId) != null
-                || (object)ResolveDispenser(target.astroId, target.objId) != null;
+            return ResolveStation(target.astroId, target.objId) != null
+                || ResolveDispenser(target.astroId, target.objId) != null;
         }
 
         private static int IndexOf(List<ControlPanelTarget> results, ControlPanelTarget target)
@@ -257,8 +257,8 @@ namespace ControlPanelPlus
         /// <summary>把多选塔的高亮叠加到条目按钮上。</summary>
         public static void ApplyHighlight(UIControlPanelObjectEntry entry)
         {
-            if ((UnityEngine.Object)entry == (UnityEngine.Object)null
-                || (UnityEngine.Object)entry.selectButton == (UnityEngine.Object)null || !entry.inUse) return;
+            if (entry == null
+                || entry.selectButton == null || !entry.inUse) return;
             if (!IsMultiSelected(entry.target)) return;
             // This only sets the highlight and never clears it.
             entry.selectButton.highlighted = true;
@@ -270,11 +270,11 @@ namespace ControlPanelPlus
         {
             // The dispenser inspector is checked before the station inspector, and each copy
             // clears the other clipboard.
-            UIControlPanelDispenserInspector dispInspector = (UnityEngine.Object)w != (UnityEngine.Object)null
+            UIControlPanelDispenserInspector dispInspector = w != null
                 ? w.currentInspector as UIControlPanelDispenserInspector : null;
-            if ((UnityEngine.Object)dispInspector != (UnityEngine.Object)null
-                && (object)dispInspector.dispenser != null && (int)dispInspector.dispenser.id > 0
-                && (object)dispInspector.factory != null)
+            if (dispInspector != null
+                && dispInspector.dispenser != null && dispInspector.dispenser.id > 0
+                && dispInspector.factory != null)
             {
                 _dispenserClipboard = CaptureDispenser(dispInspector.dispenser, dispInspector.factory);
                 _clipboard = null;
@@ -282,11 +282,11 @@ namespace ControlPanelPlus
                 Tip(Lang.T("已复制：", "Copied: ") + _dispenserClipboard.Summary());
                 return;
             }
-            UIControlPanelStationInspector inspector = (UnityEngine.Object)w != (UnityEngine.Object)null
+            UIControlPanelStationInspector inspector = w != null
                 ? w.currentInspector as UIControlPanelStationInspector : null;
-            if ((UnityEngine.Object)inspector == (UnityEngine.Object)null
-                || (object)inspector.station == null || (object)inspector.factory == null
-                || (int)inspector.station.id <= 0)
+            if (inspector == null
+                || inspector.station == null || inspector.factory == null
+                || inspector.station.id <= 0)
             {
                 Tip(Lang.T("请先在左侧选中一个物流塔再复制", "Select a station on the left before copying"));
                 return;
@@ -301,12 +301,12 @@ namespace ControlPanelPlus
         {
             DispenserSnapshot snap = new DispenserSnapshot();
             snap.planetId = factory.planetId;
-            snap.name = SafeExtraInfo(factory, (int)dispenser.entityId);
+            snap.name = SafeExtraInfo(factory, dispenser.entityId);
             // workEnergyPerTick stays 0 when pcId is out of range, and paste reads 0 as leaving
             // power alone.
-            if ((int)dispenser.pcId > 0 && (int)dispenser.pcId < factory.powerSystem.consumerPool.Length)
+            if (dispenser.pcId > 0 && dispenser.pcId < factory.powerSystem.consumerPool.Length)
             {
-                snap.workEnergyPerTick = factory.powerSystem.consumerPool[(int)dispenser.pcId].workEnergyPerTick;
+                snap.workEnergyPerTick = factory.powerSystem.consumerPool[dispenser.pcId].workEnergyPerTick;
             }
             snap.playerMode = dispenser.playerMode;
             snap.storageMode = dispenser.storageMode;
@@ -333,9 +333,9 @@ namespace ControlPanelPlus
             snap.droneAutoReplenish = station.droneAutoReplenish;
             snap.shipAutoReplenish = station.shipAutoReplenish;
             // 设置组
-            if ((int)station.pcId > 0 && (int)station.pcId < factory.powerSystem.consumerPool.Length)
+            if (station.pcId > 0 && station.pcId < factory.powerSystem.consumerPool.Length)
             {
-                snap.workEnergyPerTick = factory.powerSystem.consumerPool[(int)station.pcId].workEnergyPerTick;
+                snap.workEnergyPerTick = factory.powerSystem.consumerPool[station.pcId].workEnergyPerTick;
             }
             snap.tripRangeDrones = station.tripRangeDrones;
             snap.tripRangeShips = station.tripRangeShips;
@@ -378,7 +378,7 @@ namespace ControlPanelPlus
             // Returns null rather than an empty array when there is nothing to link.
             if (!station.isStellar || station.gid <= 0) return null;
             GameData data = GameMain.data;
-            if ((object)data == null || (object)data.galacticTransport == null) return null;
+            if (data == null || data.galacticTransport == null) return null;
             HashSet<long> routes = data.galacticTransport.station2stationRoutes;
             if (routes == null || routes.Count == 0) return null;
             List<int> partners = new List<int>();
@@ -430,16 +430,16 @@ namespace ControlPanelPlus
                     {
                         StationComponent st = ResolveStation(KeyAstro(key), KeyObj(key));
                         PlanetFactory pf = ResolveFactory(KeyAstro(key));
-                        if ((object)st != null && (object)pf != null) { targets.Add(st); targetFactories.Add(pf); }
+                        if (st != null && pf != null) { targets.Add(st); targetFactories.Add(pf); }
                     }
                 }
                 else
                 {
-                    UIControlPanelStationInspector inspector = (UnityEngine.Object)w != (UnityEngine.Object)null
+                    UIControlPanelStationInspector inspector = w != null
                         ? w.currentInspector as UIControlPanelStationInspector : null;
-                    if ((UnityEngine.Object)inspector != (UnityEngine.Object)null
-                        && (object)inspector.station != null && (int)inspector.station.id > 0
-                        && (object)inspector.factory != null)
+                    if (inspector != null
+                        && inspector.station != null && inspector.station.id > 0
+                        && inspector.factory != null)
                     {
                         targets.Add(inspector.station);
                         targetFactories.Add(inspector.factory);
@@ -478,8 +478,8 @@ namespace ControlPanelPlus
                 }
                 // The traffic table is refreshed once after all targets rather than once per
                 // station.
-                if (anyPriority && (object)GameMain.data != null
-                    && (object)GameMain.data.galacticTransport != null)
+                if (anyPriority && GameMain.data != null
+                    && GameMain.data.galacticTransport != null)
                 {
                     // 贴优先级/星际设置后刷新运输流量表。
                     GameMain.data.galacticTransport.RefreshTraffic(0);
@@ -510,9 +510,9 @@ namespace ControlPanelPlus
 
         private static void PasteBatch()
         {
-            PlanetData planet = (object)GameMain.data != null ? GameMain.data.localPlanet : null;
-            PlanetFactory factory = (object)planet != null ? planet.factory : null;
-            if ((object)factory == null)
+            PlanetData planet = GameMain.data != null ? GameMain.data.localPlanet : null;
+            PlanetFactory factory = planet != null ? planet.factory : null;
+            if (factory == null)
             {
                 Tip(Lang.T("当前没有所在星球，无法批量粘贴", "No current planet, batch paste is unavailable"));
                 return;
@@ -529,7 +529,7 @@ namespace ControlPanelPlus
             for (int i = 1; i < cursor; i++)
             {
                 StationComponent st = pool[i];
-                if ((object)st == null || st.id != i) continue;
+                if (st == null || st.id != i) continue;
                 // The copied station matches itself when it is on this planet and unchanged, so it
                 // is pasted onto as well.
                 if (!SlotLayoutMatches(st, _clipboard)) continue;
@@ -541,7 +541,7 @@ namespace ControlPanelPlus
                 totalConflict += r.slotsConflict;
                 CppLog.Debug($"batch paste -> [{Describe(st, factory)}] slots={r.slotsApplied}/{r.slotsApplied + r.slotsSkipped} skipped={r.slotsSkipped}");
             }
-            if (anyPriority && (object)GameMain.data != null && (object)GameMain.data.galacticTransport != null)
+            if (anyPriority && GameMain.data != null && GameMain.data.galacticTransport != null)
             {
                 GameMain.data.galacticTransport.RefreshTraffic(0);
             }
@@ -579,16 +579,16 @@ namespace ControlPanelPlus
                     {
                         DispenserComponent d = ResolveDispenser(KeyAstro(key), KeyObj(key));
                         PlanetFactory pf = ResolveFactory(KeyAstro(key));
-                        if ((object)d != null && (object)pf != null) { targets.Add(d); targetFactories.Add(pf); }
+                        if (d != null && pf != null) { targets.Add(d); targetFactories.Add(pf); }
                     }
                 }
                 else
                 {
-                    UIControlPanelDispenserInspector inspector = (UnityEngine.Object)w != (UnityEngine.Object)null
+                    UIControlPanelDispenserInspector inspector = w != null
                         ? w.currentInspector as UIControlPanelDispenserInspector : null;
-                    if ((UnityEngine.Object)inspector != (UnityEngine.Object)null
-                        && (object)inspector.dispenser != null && (int)inspector.dispenser.id > 0
-                        && (object)inspector.factory != null)
+                    if (inspector != null
+                        && inspector.dispenser != null && inspector.dispenser.id > 0
+                        && inspector.factory != null)
                     {
                         targets.Add(inspector.dispenser);
                         targetFactories.Add(inspector.factory);
@@ -603,7 +603,7 @@ namespace ControlPanelPlus
                 for (int i = 0; i < targets.Count; i++)
                 {
                     ApplyDispenserTo(targets[i], targetFactories[i]);
-                    CppLog.Debug($"pasted dispenser to [{DescribeEntity(targetFactories[i], (int)targets[i].entityId)}]");
+                    CppLog.Debug($"pasted dispenser to [{DescribeEntity(targetFactories[i], targets[i].entityId)}]");
                     pasted++;
                 }
                 Tip(Lang.T($"已粘贴到 {pasted} 个配送器", $"Pasted to {pasted} dispenser(s)"));
@@ -619,10 +619,10 @@ namespace ControlPanelPlus
         {
             // As with stations, power is written only when the copied value is positive and pcId
             // is inside the pool.
-            if (Cfg.SetChargePower.Value && (int)target.pcId > 0 && (int)target.pcId < factory.powerSystem.consumerPool.Length
+            if (Cfg.SetChargePower.Value && target.pcId > 0 && target.pcId < factory.powerSystem.consumerPool.Length
                 && _dispenserClipboard.workEnergyPerTick > 0)
             {
-                factory.powerSystem.consumerPool[(int)target.pcId].workEnergyPerTick = _dispenserClipboard.workEnergyPerTick;
+                factory.powerSystem.consumerPool[target.pcId].workEnergyPerTick = _dispenserClipboard.workEnergyPerTick;
             }
             if (Cfg.EnableSettings.Value)
             {
@@ -637,13 +637,13 @@ namespace ControlPanelPlus
         private static DispenserComponent ResolveDispenser(int astroId, int entityId)
         {
             PlanetFactory f = ResolveFactory(astroId);
-            if ((object)f == null) return null;
+            if (f == null) return null;
             if (entityId <= 0 || entityId >= f.entityPool.Length) return null;
-            int dispenserId = (int)f.entityPool[entityId].dispenserId;
+            int dispenserId = f.entityPool[entityId].dispenserId;
             if (dispenserId <= 0 || dispenserId >= f.transport.dispenserPool.Length) return null;
             DispenserComponent d = f.transport.dispenserPool[dispenserId];
             // The id check rejects a pool entry whose component does not belong to this index.
-            return ((object)d != null && (int)d.id == dispenserId) ? d : null;
+            return (d != null && d.id == dispenserId) ? d : null;
         }
 
         private static string DescribeEntity(PlanetFactory factory, int entityId)
@@ -664,16 +664,16 @@ namespace ControlPanelPlus
             {
                 StationStore s = station.storage[i];
                 SlotSnapshot c = snap.slots[i];
-                if ((int)s.itemId != (int)c.itemId) return false;
-                if ((int)s.localLogic != (int)c.localLogic) return false;
-                if ((int)s.remoteLogic != (int)c.remoteLogic) return false;
+                if (s.itemId != c.itemId) return false;
+                if (s.localLogic != c.localLogic) return false;
+                if (s.remoteLogic != c.remoteLogic) return false;
             }
             // 多出来的槽位两边都得是空的
             int m = Math.Max(station.storage.Length, snap.slots.Length);
             for (int i = n; i < m; i++)
             {
-                if (i < station.storage.Length && (int)station.storage[i].itemId != 0) return false;
-                if (i < snap.slots.Length && (int)snap.slots[i].itemId != 0) return false;
+                if (i < station.storage.Length && station.storage[i].itemId != 0) return false;
+                if (i < snap.slots.Length && snap.slots[i].itemId != 0) return false;
             }
             return true;
         }
@@ -722,7 +722,7 @@ namespace ControlPanelPlus
                 {
                     // 采集器：保留格子里原有的物品，只套用复制来的容量与逻辑；
                     // 空格跳过。
-                    if ((int)cur.itemId > 0)
+                    if (cur.itemId > 0)
                     {
                         factory.transport.SetStationStorage(target.id, i, cur.itemId,
                             snap.max, snap.localLogic, snap.remoteLogic, player);
@@ -739,7 +739,7 @@ namespace ControlPanelPlus
                             int cap = StationCapacity(target, factory);
                             // A cap of 0 means the capacity could not be read, so no clamp is
                             // applied.
-                            if (cap > 0 && (int)target.storage[i].max > cap)
+                            if (cap > 0 && target.storage[i].max > cap)
                             {
                                 target.storage[i].max = cap;
                             }
@@ -748,13 +748,13 @@ namespace ControlPanelPlus
                     }
                     continue;
                 }
-                if ((int)snap.itemId <= 0) continue; // 复制来的这格是空的：什么都不做
+                if (snap.itemId <= 0) continue; // 复制来的这格是空的：什么都不做
                 bool clearedOver = false;
                 // Only a different item with stock in the slot counts as a conflict. An empty
                 // slot, or one holding the same item, is overwritten without a count. With
                 // ForcePaste off, the slot is skipped and counted both as skipped and as a
                 // conflict.
-                if ((int)cur.itemId > 0 && cur.itemId != snap.itemId && cur.count > 0)
+                if (cur.itemId > 0 && cur.itemId != snap.itemId && cur.count > 0)
                 {
                     if (!Cfg.ForcePaste.Value)
                     {
@@ -787,7 +787,7 @@ namespace ControlPanelPlus
                 int lost = 0;
                 for (int i = target.storage.Length; i < _clipboard.slots.Length; i++)
                 {
-                    if ((int)_clipboard.slots[i].itemId > 0) lost++;
+                    if (_clipboard.slots[i].itemId > 0) lost++;
                 }
                 if (lost > 0)
                 {
@@ -802,10 +802,10 @@ namespace ControlPanelPlus
         {
             // Power is written only when the copied value is positive. Capture leaves it at 0 when
             // the source had no valid consumer index, and then the target's power stays as it is.
-            if (Cfg.SetChargePower.Value && (int)target.pcId > 0 && (int)target.pcId < factory.powerSystem.consumerPool.Length
+            if (Cfg.SetChargePower.Value && target.pcId > 0 && target.pcId < factory.powerSystem.consumerPool.Length
                 && _clipboard.workEnergyPerTick > 0)
             {
-                factory.powerSystem.consumerPool[(int)target.pcId].workEnergyPerTick = _clipboard.workEnergyPerTick;
+                factory.powerSystem.consumerPool[target.pcId].workEnergyPerTick = _clipboard.workEnergyPerTick;
             }
             if (target.isStellar)
             {
@@ -889,8 +889,8 @@ namespace ControlPanelPlus
                 // 目标塔改了名时，把复制时记下的那批线路伙伴连到目标塔上。
                 if (named && target.gid > 0 && _clipboard.p2pPartners != null)
                 {
-                    GalacticTransport g = (object)GameMain.data != null ? GameMain.data.galacticTransport : null;
-                    if ((object)g != null)
+                    GalacticTransport g = GameMain.data != null ? GameMain.data.galacticTransport : null;
+                    if (g != null)
                     {
                         for (int i = 0; i < _clipboard.p2pPartners.Length; i++)
                         {
@@ -899,7 +899,7 @@ namespace ControlPanelPlus
                             // entry is skipped. HashSet.Add returns false for an existing route,
                             // so routesAdded counts only new routes.
                             if (partner <= 0 || partner == target.gid) continue;
-                            if (partner >= g.stationPool.Length || (object)g.stationPool[partner] == null) continue;
+                            if (partner >= g.stationPool.Length || g.stationPool[partner] == null) continue;
                             long key = g.CalculateStation2StationKey(target.gid, partner);
                             if (g.station2stationRoutes.Add(key)) result.routesAdded++;
                         }
@@ -918,21 +918,21 @@ namespace ControlPanelPlus
         private static PlanetFactory ResolveFactory(int astroId)
         {
             GameData data = GameMain.data;
-            if ((object)data == null || (object)data.galaxy == null) return null;
+            if (data == null || data.galaxy == null) return null;
             PlanetData planet = data.galaxy.PlanetById(astroId);
-            return (object)planet != null ? planet.factory : null;
+            return planet != null ? planet.factory : null;
         }
 
         private static StationComponent ResolveStation(int astroId, int entityId)
         {
             PlanetFactory factory = ResolveFactory(astroId);
-            if ((object)factory == null) return null;
+            if (factory == null) return null;
             if (entityId <= 0 || entityId >= factory.entityPool.Length) return null;
             int stationId = factory.entityPool[entityId].stationId;
             if (stationId <= 0 || stationId >= factory.transport.stationPool.Length) return null;
             StationComponent station = factory.transport.stationPool[stationId];
             // The id check rejects a pool entry whose component does not belong to this index.
-            return ((object)station != null && station.id == stationId) ? station : null;
+            return (station != null && station.id == stationId) ? station : null;
         }
 
     }
