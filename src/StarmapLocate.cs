@@ -32,7 +32,7 @@ public static class StarmapLocate
         if (button == null)
             return;
         RectTransform navRect = (RectTransform)entry.navigationButton.transform;
-        RectTransform rect = (RectTransform)((Component)button).transform;
+        RectTransform rect = (RectTransform)button.transform;
         rect.SetParent(parent, false);
         rect.anchorMin = new Vector2(0.0f, 0.5f);
         rect.anchorMax = new Vector2(0.0f, 0.5f);
@@ -52,7 +52,7 @@ public static class StarmapLocate
         // Tip width is measured from the actual text, so the Chinese and English tips each get
         // their own width.
         button.tips.width = NativeUi.MeasureTipWidth(button.tips.tipText, 16);
-        LocateButtonHandler handler = ((Component)button).gameObject.AddComponent<LocateButtonHandler>();
+        LocateButtonHandler handler = button.gameObject.AddComponent<LocateButtonHandler>();
         handler.entry = entry;
         // Left click keeps the panel open; right click closes it, and Shift+right click also sets
         // the navigation target.
@@ -73,14 +73,14 @@ public static class StarmapLocate
             return;
         // Hidden when the setting is off or the row has no valid target, so a click can never
         // reach a stale planet.
-        bool enabled = Cfg.EnableStarmapButton.Value && ((UIControlPanelObjectEntry)entry).isTargetDataValid;
-        if (((Component)button).gameObject.activeSelf != enabled)
-            ((Component)button).gameObject.SetActive(enabled);
+        bool enabled = Cfg.EnableStarmapButton.Value && entry.isTargetDataValid;
+        if (button.gameObject.activeSelf != enabled)
+            button.gameObject.SetActive(enabled);
     }
 
     public static void Locate(UIControlPanelPlanetEntry entry, bool closePanel, bool linkNavigation)
     {
-        if (entry == null || !((UIControlPanelObjectEntry)entry).isTargetDataValid)
+        if (entry == null || !entry.isTargetDataValid)
             return;
         // Checked again at click time because the settings can change after the button was added.
         if (!Cfg.Enabled.Value || !Cfg.EnableStarmapButton.Value)
@@ -180,14 +180,14 @@ internal class LocateButtonHandler : MonoBehaviour
 
     public void OnButtonClick(int obj)
     {
-        StarmapLocate.Locate(this.entry, false, false);
+        StarmapLocate.Locate(entry, false, false);
     }
 
     public void OnButtonRightClick(int obj)
     {
         // The game's shift flag is combined with raw key checks so either Shift key counts.
         bool shift = VFInput.shift || Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-        StarmapLocate.Locate(this.entry, true, shift);
+        StarmapLocate.Locate(entry, true, shift);
     }
 }
 
