@@ -275,9 +275,9 @@ namespace ControlPanelPlus
         private static bool AllRowsExpanded(UIControlPanelWindow w, List<PlanetRow> planets)
         {
             // No planets counts as not all expanded, so the label then reads "Expand All".
-            bool any = planets.Count > 0;
-            for (int i = 0; i < planets.Count; i++) any = any & IsRowExpanded(w, planets[i]);
-            return any;
+            bool all = planets.Count > 0;
+            for (int i = 0; i < planets.Count; i++) all = all & IsRowExpanded(w, planets[i]);
+            return all;
         }
 
         private static bool IsRowExpanded(UIControlPanelWindow w, PlanetRow row)

@@ -55,10 +55,10 @@ namespace ControlPanelPlus
             var copyKey = Cfg.CopyKey.Value;
             var pasteKey = Cfg.PasteKey.Value;
 
-            var station = window.currentInspector as UIControlPanelStationInspector;
+            var inspector = window.currentInspector as UIControlPanelStationInspector;
             // An id of 0 or less means the inspector holds no live station; a dispenser inspector
             // counts too, since copy and paste take dispensers as well.
-            bool hasStation = station != null && station.station != null && station.station.id > 0
+            bool hasStation = inspector != null && inspector.station != null && inspector.station.id > 0
                 || window.currentInspector is UIControlPanelDispenserInspector;
 
             // 两者键位相同时只作粘贴

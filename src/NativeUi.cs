@@ -81,13 +81,13 @@ namespace ControlPanelPlus
             {
                 return 0;
             }
-            Font dinFont = null;
+            Font tipFont = null;
             try
             {
                 UIControlPanelWindow window = CurrentWindow();
                 if (window != null)
                 {
-                    dinFont = window.FONT_SAIRASB;
+                    tipFont = window.FONT_SAIRASB;
                 }
             }
             catch (System.Exception)
@@ -100,11 +100,11 @@ namespace ControlPanelPlus
             for (int i = 0; i < lines.Length; i++)
             {
                 float width = 0f;
-                if (dinFont != null)
+                if (tipFont != null)
                 {
                     TextGenerationSettings settings = new TextGenerationSettings
                     {
-                        font = dinFont,
+                        font = tipFont,
                         fontSize = fontSize,
                         scaleFactor = 1f,
                         lineSpacing = 1f,

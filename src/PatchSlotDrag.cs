@@ -419,10 +419,10 @@ internal class SlotDragHandler : MonoBehaviour, IBeginDragHandler, IDragHandler,
         }
         var parent = (RectTransform)_ghost.transform.parent;
         var ownerCanvas = parent.GetComponentInParent<Canvas>();
-        var eventCamera = ownerCanvas != null ? ownerCanvas.rootCanvas : null;
+        var rootCanvas = ownerCanvas != null ? ownerCanvas.rootCanvas : null;
         // Overlay canvases need a null camera for the screen-to-local conversion. Other render
         // modes use the root canvas's world camera.
-        var cam = eventCamera != null && eventCamera.renderMode != RenderMode.ScreenSpaceOverlay ? eventCamera.worldCamera : null;
+        var cam = rootCanvas != null && rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay ? rootCanvas.worldCamera : null;
         if (RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, e.position, cam, out var local))
         {
             _ghost.transform.localPosition = local;

@@ -767,7 +767,7 @@ namespace ControlPanelPlus
                     result.slotsConflict++;
                 }
                 // 记下原有的本地/远程顺序，强制覆盖后补回。
-                int priorityIndex = cur.localOrder;
+                int localOrderIndex = cur.localOrder;
                 int remoteOrderIndex = cur.remoteOrder;
                 // 配置了"销毁被顶掉的物品"时，不把物品返还给玩家。
                 Player returnPlayer = clearedOver && Cfg.DestroyReplacedItems.Value ? null : player;
@@ -775,7 +775,7 @@ namespace ControlPanelPlus
                     snap.localLogic, snap.remoteLogic, returnPlayer);
                 if (clearedOver)
                 {
-                    target.storage[i].localOrder = priorityIndex;
+                    target.storage[i].localOrder = localOrderIndex;
                     target.storage[i].remoteOrder = remoteOrderIndex;
                 }
                 result.slotsApplied++;
