@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace ControlPanelPlus
 {
-    [BepInPlugin("com.dsp.controlpanelplus", "ControlPanelPlus", "1.0.0")]
+    [BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
     public class ControlPanelPlusPlugin : BaseUnityPlugin
     {
         public static ControlPanelPlusPlugin Instance { get; private set; }
@@ -21,7 +21,7 @@ namespace ControlPanelPlus
             // Set before anything else logs so the verbose setting applies to all later output.
             CppLog.Verbose = false;
             Cfg.Bind(Config);
-            Harmony = new Harmony("com.dsp.controlpanelplus");
+            Harmony = new Harmony(PluginInfo.PLUGIN_GUID);
             // Patches every Harmony class in this assembly, including those in other files.
             Harmony.PatchAll(typeof(ControlPanelPlusPlugin).Assembly);
             _driver = gameObject.AddComponent<HotkeyDriver>();
